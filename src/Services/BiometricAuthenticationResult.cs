@@ -1,0 +1,10 @@
+namespace SecureText.Services;
+
+/// <summary>
+/// The Android stub always sets Unavailable together with a message.
+/// </summary>
+public class BiometricAuthenticationResult
+{
+    public BiometricAuthenticationStatus Status { set; get; }
+    public string? ErrorMessage { set; get; }
+}

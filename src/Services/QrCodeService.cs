@@ -1,0 +1,5 @@
+namespace SecureText.Services;
+
+public static partial class QrCodeService
+{
+}

@@ -1,0 +1,47 @@
+using SecureText.Services;
+
+namespace SecureText.Views;
+
+[QueryProperty(nameof(Nickname), "nickname")]
+[QueryProperty(nameof(KeyB64), "key")]
+public partial class NfcSendPage : ContentPage
+{
+    public string Nickname { set => NicknameLabel.Text = value; }
+
+    private readonly INfcService _nfc;
+
+    public string KeyB64 { set => _keyB64 = value; }
+    private string _keyB64 = "";
+
+    public NfcSendPage(INfcService nfc)
+    {
+        InitializeComponent();
+        _nfc = nfc;
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // Subscribe before sending so a MessageSent raised during SendKeyAsync still reaches
+        // OnSent. OnDisappearing removes it, so repeat visits never stack handlers.
+        _nfc.MessageSent += OnSent;
+
+        // The status text changes only when SendKeyAsync returns false; otherwise the waiting text
+        // stays.
+        var ok = await _nfc.SendKeyAsync(_keyB64);
+        if (!ok)
+            StatusLabel.Text = "NFC not available — is the other phone near the back?";
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        _nfc.StopListening();
+        _nfc.MessageSent -= OnSent;
+        Spinner.IsRunning = false;
+        Spinner.IsVisible = false;
+    }
+
+    private void OnStopClicked(object sender, EventArgs e)
+        => Shell.Current.GoToAsync("..");
+}
