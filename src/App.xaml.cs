@@ -7,6 +7,12 @@ public partial class App : Application
 {
     private readonly IServiceProvider _serviceProvider;
 
+    /// <summary>
+    /// Pages that are not built through DI reach the singletons here.
+    /// </summary>
+    public static KeyStoreService KeyStore => IPlatformApplication.Current!.Services.GetRequiredService<KeyStoreService>();
+    public static PinService PinService => IPlatformApplication.Current!.Services.GetRequiredService<PinService>();
+
     public App(IServiceProvider serviceProvider)
     {
         InitializeComponent();
@@ -17,7 +23,7 @@ public partial class App : Application
         try { hasPin = Preferences.Default.ContainsKey("PinHash"); } catch { }
 
         MainPage = hasPin
-            ? new AppShell()
+            ? new AppShell(serviceProvider.GetRequiredService<PinService>())
             : new NavigationPage(new WelcomePage());
     }
 
@@ -31,7 +37,7 @@ public partial class App : Application
 
         try
         {
-            var update = await GitHubUpdateService.GetInstance().CheckForUpdateAsync();
+            var update = await new UpdateService(AppInfo.Name).CheckForUpdateAsync(int.Parse(AppInfo.BuildString));
 
             if (update is not null)
             {
@@ -43,7 +49,7 @@ public partial class App : Application
                     var goTo = await Application.Current?.MainPage!.DisplayAlertAsync(
                         tr("Update"), message, tr("Install"), tr("Cancel"));
                     if (goTo)
-                        AppInformation.OpenUrl(update.DownloadUrl);
+                        await Launcher.Default.OpenAsync(update.DownloadUrl);
                 });
             }
         }

@@ -9,15 +9,21 @@ public partial class AppShell : Shell
     public AppShell(PinService pinService)
     {
         InitializeComponent();
-        CheckInitialNavigation();
+        Routing.RegisterRoute("ContactDetail", typeof(ContactDetailPage));
+        Routing.RegisterRoute("AddContact", typeof(AddContactPage));
+        Routing.RegisterRoute("NfcSend", typeof(NfcSendPage));
+        Routing.RegisterRoute("NfcReceive", typeof(NfcReceivePage));
+        Routing.RegisterRoute("QrScan", typeof(QrScanPage));
+        Routing.RegisterRoute("QrShare", typeof(QrSharePage));
+        CheckInitialNavigation(pinService);
     }
 
-    private void CheckInitialNavigation()
+    /// <summary>
+    /// The service is handed in: while App builds the shell, the running application can't resolve it yet.
+    /// </summary>
+    private void CheckInitialNavigation(PinService? pinService)
     {
-        // Looked up through the running application. If it can't be resolved yet, startup opens
-        // the main tabs.
-        var pinService = Microsoft.Maui.Controls.Application.Current?.Handler?.MauiContext?
-            .Services.GetService<PinService>();
+        // Without a PIN service, startup opens the main tabs.
 
         if (pinService is null)
         {

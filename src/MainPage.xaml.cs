@@ -97,7 +97,7 @@ public partial class MainPage : ContentPage
         }
         else
         {
-            var contacts = new ContactsPage(_keyStore, _pinService);
+            var contacts = new ContactsPage(_keyStore);
             Navigation.PushAsync(contacts);
         }
     }
@@ -163,7 +163,7 @@ public partial class MainPage : ContentPage
             var authResult = await _biometricService.AuthenticateAsync("SecureText: Schlüssel generieren", "PIN oder Biometrie erforderlich");
             if (authResult.Status != BiometricAuthenticationStatus.Succeeded)
             {
-                StatusLabel.Text = $"Authentifizierung fehlgeschlagen! ({authResult.ErrorDetail ?? authResult.Status.ToString()})";
+                StatusLabel.Text = $"Authentifizierung fehlgeschlagen! ({authResult.ErrorMessage ?? authResult.Status.ToString()})";
                 StatusLabel.TextColor = Colors.Orange;
                 return;
             }

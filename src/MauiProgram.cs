@@ -17,8 +17,10 @@ public static class MauiProgram
                 fonts.AddFont("MaterialIconsRound-Regular.otf", "MaterialIconsRegular");
             });
 
-        builder.Services.AddSingleton<Data.ContactDatabase>();
         builder.Services.AddSingleton<KeyStoreService>();
+        builder.Services.AddSingleton<PinService>();
+        builder.Services.AddSingleton<EncryptionService>();
+        builder.Services.AddSingleton<IBiometricService, SecureText.Platforms.iOS.BiometricService>();
         builder.Services.AddSingleton<ITranslateService, LocalizationTranslateService>();
 
 #if NFC
@@ -30,7 +32,7 @@ public static class MauiProgram
 #endif
 
 #if IOS
-        builder.Services.AddSingleton<SecureText.Services.INfcService, SecureText.Services.NfcService>();
+        builder.Services.AddSingleton<SecureText.Services.INfcService, SecureText.Platforms.iOS.Nfc.NfcServiceIos>();
 #endif
 
 #if DEBUG

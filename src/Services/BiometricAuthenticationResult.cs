@@ -1,7 +1,7 @@
 namespace SecureText.Services;
 
 /// <summary>
-/// The Android stub always sets Unavailable together with a message.
+/// The Android stub always sets NotAvailable together with a message.
 /// </summary>
 public class BiometricAuthenticationResult
 {

@@ -12,4 +12,9 @@ public interface INfcService
     void StopReceive();
     Task SetSendPayloadAsync(NfcPayload payload);
     void ClearSendPayload();
+    /// <summary>
+    /// Raised on the main thread once the payload was written to the other phone, since the write
+    /// happens long after SetSendPayloadAsync returns.
+    /// </summary>
+    event EventHandler? MessageSent;
 }

@@ -11,7 +11,7 @@ namespace SecureText.Services;
 
 /// <summary>
 /// Keeps contacts in memory and saves them to an encrypted vault file. Every contact operation
-/// throws until UnlockAsync succeeds.
+/// throws until UnlockAsync or EnableVaultLockAsync succeeds; GetAll and Count read as empty.
 /// </summary>
 public class KeyStoreService
 {
@@ -57,6 +57,17 @@ public class KeyStoreService
         // Returns the live list. Changes made through it are neither saved nor announced.
         return _contacts;
     }
+
+    /// <summary>
+    /// A copy, and empty while locked instead of throwing: MainPage fills its picker from it before
+    /// any unlock.
+    /// </summary>
+    public List<Contact> GetAll() => IsUnlocked ? new List<Contact>(_contacts) : new();
+
+    /// <summary>
+    /// Follows GetAll, so an index into GetAll can be checked against it.
+    /// </summary>
+    public int Count => IsUnlocked ? _contacts.Count : 0;
 
     public async Task AddContactAsync(Contact contact)
     {
@@ -157,6 +168,35 @@ public class KeyStoreService
         }
     }
 
+    /// <summary>
+    /// Keys the vault with a new PIN; also the PIN change path, so an unlocked vault keeps its
+    /// contacts. A locked vault's contacts cannot be read without the old PIN, so it starts empty.
+    /// </summary>
+    public async Task EnableVaultLockAsync(string pin)
+    {
+        if (!IsUnlocked) _contacts = new();
+        _salt = RandomNumberGenerator.GetBytes(SaltSize);
+        _derivedKey = DeriveVaultKey(pin, _salt);
+        IsUnlocked = true;
+        await PersistAsync();
+        RaiseContactsChanged();
+    }
+
+    /// <summary>
+    /// The PIN reset: the vault file and contacts go, and the vault stays locked until a new PIN
+    /// keys it.
+    /// </summary>
+    public Task WipeAsync()
+    {
+        if (File.Exists(VaultPath)) File.Delete(VaultPath);
+        _contacts = new();
+        _derivedKey = null;
+        _salt = null;
+        IsUnlocked = false;
+        RaiseContactsChanged();
+        return Task.CompletedTask;
+    }
+
     static byte[] DeriveVaultKey(string vaultPin, byte[] salt) =>
         Rfc2898DeriveBytes.Pbkdf2(vaultPin, salt, Pbkdf2Iterations, HashAlgorithmName.SHA256, KeySize * 2);
 
@@ -205,5 +245,36 @@ public class KeyStoreService
     {
         if (!IsUnlocked)
             throw new InvalidOperationException("Vault is locked. Unlock with PIN first.");
+    }
+
+    /// <summary>
+    /// PNG of the key's QR payload. Throws with QrCodeService's message, which QrSharePage shows.
+    /// </summary>
+    public async Task<byte[]> GenerateQrCodeAsync(string keyB64)
+    {
+        var result = await QrCodeService.GenerateQrPayloadAsync("", keyB64, "");
+        return result.Success ? result.Bytes! : throw new InvalidOperationException(result.Message);
+    }
+
+    /// <summary>
+    /// The bytes of a scanned payload ([version][key length][key]). Anything else throws a
+    /// FormatException whose message QrScanPage shows before scanning again.
+    /// </summary>
+    public byte[] DecodeQrPayload(string text)
+    {
+        byte[] bytes;
+        try
+        {
+            bytes = Convert.FromBase64String(text);
+        }
+        catch (FormatException)
+        {
+            throw new FormatException("Not a SecureText QR code.");
+        }
+        if (bytes.Length < 2 || bytes[0] != QrCodeService.PayloadVersion)
+            throw new FormatException("Not a SecureText QR code (unknown version).");
+        if (bytes[1] != bytes.Length - 2)
+            throw new FormatException("QR code key length does not match.");
+        return bytes;
     }
 }

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using SecureText.Helpers;
 
 namespace SecureText.Services;
 
@@ -9,13 +10,19 @@ namespace SecureText.Services;
 /// </summary>
 public class UpdateService
 {
-    private const string BaseUrl = "https://updates.example/apps";
+    /// <summary>
+    /// SECURETEXT_UPDATE_URL points the check at another server (the stand-in in stubs/); set but
+    /// empty means no update server, so nothing is requested.
+    /// </summary>
+    private static string BaseUrl =>
+        Environment.GetEnvironmentVariable("SECURETEXT_UPDATE_URL") ?? "https://updates.example/apps";
     private readonly string _appName;
 
     public UpdateService(string appName) => _appName = appName;
 
     public async Task<UpdateInfo?> CheckForUpdateAsync(int currentBuild)
     {
+        if (BaseUrl.Length == 0) return null;
         try
         {
             using var http = new HttpClient();
@@ -29,24 +36,16 @@ public class UpdateService
             if (manifest == null || manifest.Build <= currentBuild)
                 return null;
 
-            // This is the default entry. If the running OS has an entry of its own, the checks
-            // below replace it; otherwise the other platform's entry stays.
-            var platformEntry = manifest.Platform?.Android ?? manifest.Platform?.Ios;
-
-            if (OperatingSystem.IsIOS() && manifest.Platform?.Ios != null)
-                platformEntry = manifest.Platform.Ios;
-            else if (OperatingSystem.IsAndroid() && manifest.Platform?.Android != null)
-                platformEntry = manifest.Platform.Android;
-
             // Without a download URL nothing is offered, even when the build is newer.
-            if (platformEntry?.Url == null) return null;
+            var downloadUrl = PlatformUrl(manifest);
+            if (downloadUrl == null) return null;
 
             return new UpdateInfo
             {
                 Version = manifest.Version,
                 Build = manifest.Build,
                 Notes = manifest.ReleaseNotes,
-                DownloadUrl = platformEntry.Url
+                DownloadUrl = downloadUrl
             };
         }
         catch
@@ -55,12 +54,51 @@ public class UpdateService
         }
     }
 
+    private static string? PlatformUrl(UpdateManifest manifest)
+    {
+        // This is the default entry. If the running OS has an entry of its own, the checks
+        // below replace it; otherwise the other platform's entry stays.
+        var platformEntry = manifest.Platform?.Android ?? manifest.Platform?.Ios;
+
+        if (OperatingSystem.IsIOS() && manifest.Platform?.Ios != null)
+            platformEntry = manifest.Platform.Ios;
+        else if (OperatingSystem.IsAndroid() && manifest.Platform?.Android != null)
+            platformEntry = manifest.Platform.Android;
+
+        return platformEntry?.Url;
+    }
+
+    /// <summary>
+    /// The Help page's manual check. Unlike CheckForUpdateAsync it tells apart why nothing is
+    /// offered, so the page can say so.
+    /// </summary>
+    public static async Task<UpdateCheckResult> CheckAndOfferUpdateAsync()
+    {
+        if (BaseUrl.Length == 0) return UpdateCheckResult.NotConfigured;
+
+        var manifest = await new UpdateService(AppInfo.Name).FetchManifestAsync();
+        if (manifest == null) return UpdateCheckResult.Error;
+        if (manifest.Build <= int.Parse(AppInfo.BuildString)) return UpdateCheckResult.Current;
+        var url = PlatformUrl(manifest);
+        if (url == null) return UpdateCheckResult.Error;
+
+        var tr = LocalizationHelper.Translate;
+        var page = Shell.Current ?? Application.Current!.Windows[0].Page!;
+        var install = await page.DisplayAlertAsync(tr("Update"),
+            string.Format(tr("UpdateAvailable"), manifest.Version), tr("Install"), tr("Cancel"));
+        if (!install) return UpdateCheckResult.Cancelled;
+
+        await Launcher.Default.OpenAsync(url);
+        return UpdateCheckResult.Available;
+    }
+
     /// <summary>
     /// Sends the same request but returns the raw manifest with no build comparison. Returns null
     /// on any failure.
     /// </summary>
     public async Task<UpdateManifest?> FetchManifestAsync()
     {
+        if (BaseUrl.Length == 0) return null;
         try
         {
             using var http = new HttpClient();
@@ -75,6 +113,8 @@ public class UpdateService
         }
     }
 }
+
+public enum UpdateCheckResult { Available, Current, Cancelled, NotConfigured, Error }
 
 public class UpdateInfo
 {

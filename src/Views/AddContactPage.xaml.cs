@@ -66,8 +66,8 @@ public partial class AddContactPage : ContentPage
                 Note = note
             };
 
-            // Any exception from Save is reported through the general catch.
-            _keyStore.Save(contact);
+            // Any exception from AddContactAsync is reported through the general catch.
+            await _keyStore.AddContactAsync(contact);
             Status($"Kontakt '{nickname}' gespeichert!", false);
         }
         catch (FormatException)

@@ -13,17 +13,20 @@ public partial class ContactDetailPage : ContentPage
 
     public string Nickname { set => _nickname = value; }
 
+    private readonly KeyStoreService _keyStore;
+
     public ContactDetailPage(KeyStoreService keyStore)
     {
         InitializeComponent();
+        _keyStore = keyStore;
     }
 
     protected override void OnAppearing()
     {
         base.OnAppearing();
 
-        // Only an exact nickname match counts, whatever For returns.
-        var contact = ContactStore.For(_nickname)
+        // Only an exact nickname match counts.
+        var contact = _keyStore.GetAll()
                       .FirstOrDefault(c => c.Nickname == _nickname);
         if (contact == null)
         {
@@ -36,27 +39,32 @@ public partial class ContactDetailPage : ContentPage
         Title           = contact.Nickname;
         NicknameLabel.Text = contact.Nickname;
         NoteLabel.Text     = contact.Note;
-        CreatedLabel.Text  = $"Added: {contact.Created.ToLocalTime():yyyy-MM-dd HH:mm}";
-        KeyEditor.Text     = contact.PublicKey;
+        CreatedLabel.Text  = $"Added: {contact.CreatedAt.ToLocalTime():yyyy-MM-dd HH:mm}";
+        KeyEditor.Text     = contact.KeyBase64;
         StatusLabel.Text   = "";
     }
 
     private async void OnCopyClicked(object sender, EventArgs e)
     {
-        await KeyStoreService.CopyPublicKeyToClipboard();
+        await Clipboard.SetTextAsync(KeyEditor.Text);
         Status("Public key copied to clipboard.");
     }
 
     private async void OnNfcSendClicked(object sender, EventArgs e)
     {
-        // Escaping keeps the nickname as one query value, e.g. "A&B" becomes "A%26B".
-        await Shell.Current.GoToAsync($"NfcSend?nickname={Uri.EscapeDataString(_nickname)}");
+        var contact = _keyStore.GetAll()
+                      .FirstOrDefault(c => c.Nickname == _nickname);
+        if (contact == null) return;
+
+        // Escaping keeps each value as one query value, e.g. "A&B" becomes "A%26B" and a
+        // Base64 "+" is not read as a space.
+        await Shell.Current.GoToAsync($"NfcSend?nickname={Uri.EscapeDataString(_nickname)}&key={Uri.EscapeDataString(contact.KeyBase64)}");
     }
 
     private async void OnQrShareClicked(object sender, EventArgs e)
     {
         // Looked up again on each tap; if the contact is gone, nothing happens.
-        var contact = ContactStore.For(_nickname)
+        var contact = _keyStore.GetAll()
                       .FirstOrDefault(c => c.Nickname == _nickname);
         if (contact == null) return;
 
@@ -64,8 +72,8 @@ public partial class ContactDetailPage : ContentPage
         // alert.
         try
         {
-            var qr = new QrService();
-            await qr.ShowContactQr(contact.Nickname, contact.PublicKey);
+            await Shell.Current.GoToAsync(
+                $"QrShare?nickname={Uri.EscapeDataString(contact.Nickname)}&key={Uri.EscapeDataString(contact.KeyBase64)}");
         }
         catch (Exception ex)
         {
@@ -87,7 +95,7 @@ public partial class ContactDetailPage : ContentPage
         if (!confirm) return;
 
         // Removal comes only after the user confirms.
-        ContactStore.Remove(_nickname);
+        await _keyStore.DeleteContactAsync(_nickname);
         await Shell.Current.GoToAsync("..");
     }
 

@@ -5,11 +5,14 @@ namespace SecureText.Views;
 
 public partial class ContactsPage : ContentPage
 {
+    private readonly KeyStoreService _keyStore;
+
     public ContactsPage(KeyStoreService keyStore)
     {
         InitializeComponent();
+        _keyStore = keyStore;
         // The page reloads whenever the store reports a change, not only when it appears.
-        ContactStore.ContactsChanged += OnContactsChanged;
+        _keyStore.ContactsChanged += OnContactsChanged;
     }
 
     private void OnContactsChanged(object? sender, EventArgs e)
@@ -27,7 +30,7 @@ public partial class ContactsPage : ContentPage
 
     private void Reload()
     {
-        ContactsList.ItemsSource = ContactStore.For("");
+        ContactsList.ItemsSource = _keyStore.GetAll();
     }
 
     private async void OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
@@ -44,7 +47,7 @@ public partial class ContactsPage : ContentPage
 
     private async void OnAddClicked(object sender, EventArgs e)
     {
-        await Shell.Current.GoToAsync("ContactDetail");
+        await Shell.Current.GoToAsync("AddContact");
     }
 
     private async void OnNfcReceiveClicked(object sender, EventArgs e)
@@ -82,6 +85,9 @@ public partial class ContactsPage : ContentPage
             "Cancel");
 
         if (confirm)
-            await Shell.Current.GoToAsync("//Login");
+        {
+            _keyStore.Lock();
+            await Shell.Current.GoToAsync("//PinLoginShell");
+        }
     }
 }

@@ -31,6 +31,6 @@ public partial class HelpPage : ContentPage
     private async void OnBackClicked(object sender, EventArgs e)
     {
         // An absolute route resets the stack to the main page.
-        await Shell.Current.GoToAsync("//Main");
+        await Shell.Current.GoToAsync("//MainPage");
     }
 }

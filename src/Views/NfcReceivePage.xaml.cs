@@ -1,3 +1,4 @@
+using SecureText.Models;
 using SecureText.Services;
 
 namespace SecureText.Views;
@@ -5,10 +6,12 @@ namespace SecureText.Views;
 public partial class NfcReceivePage : ContentPage
 {
     private string? _receivedKey;
+    private readonly KeyStoreService _keyStore;
 
     public NfcReceivePage(INfcService nfc, KeyStoreService keyStore)
     {
         InitializeComponent();
+        _keyStore = keyStore;
     }
 
     protected override async void OnAppearing()
@@ -62,16 +65,15 @@ public partial class NfcReceivePage : ContentPage
             payload.Json = wrapped.Json;
         }
 
-        _receivedKey = payload.PublicKey;
+        _receivedKey = payload.KeyBase64;
 
-        var store = new ContactStore();
-        var contacts = store.GetAll();
+        var contacts = _keyStore.GetAll();
         // Matches on key, not nickname; a match only changes the message and saving is still
         // allowed.
-        bool keyMatch = contacts.Any(c => c.PublicKey == payload.PublicKey);
+        bool keyMatch = contacts.Any(c => c.KeyBase64 == payload.KeyBase64);
 
         ResultBox.IsVisible = true;
-        ReceivedNicknameLabel.Text = $"From: {payload.SenderNickname}";
+        ReceivedNicknameLabel.Text = $"From: {payload.Nickname}";
         NicknameEntry.Text = "";
 
         if (keyMatch)
@@ -91,8 +93,7 @@ public partial class NfcReceivePage : ContentPage
         }
 
         // Declining the overwrite leaves the page without saving the received key.
-        var store = new ContactStore();
-        if (store.ContactExists(nickname))
+        if (_keyStore.FindByNickname(nickname) != null)
         {
             bool overwrite = await Shell.Current.DisplayAlertAsync(
                 "Overwrite contact?",
@@ -108,7 +109,8 @@ public partial class NfcReceivePage : ContentPage
         }
 
         // Relies on OnPayload having set _receivedKey.
-        store.Save(nickname, _receivedKey!, "");
+        await _keyStore.DeleteContactAsync(nickname);
+        await _keyStore.AddContactAsync(new Contact { Nickname = nickname, KeyBase64 = _receivedKey!, CreatedAt = DateTime.Now });
         await Shell.Current.GoToAsync("..");
     }
 

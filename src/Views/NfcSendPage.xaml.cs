@@ -6,7 +6,8 @@ namespace SecureText.Views;
 [QueryProperty(nameof(KeyB64), "key")]
 public partial class NfcSendPage : ContentPage
 {
-    public string Nickname { set => NicknameLabel.Text = value; }
+    public string Nickname { set => NicknameLabel.Text = _nickname = value; }
+    private string _nickname = "";
 
     private readonly INfcService _nfc;
 
@@ -26,9 +27,11 @@ public partial class NfcSendPage : ContentPage
         // OnSent. OnDisappearing removes it, so repeat visits never stack handlers.
         _nfc.MessageSent += OnSent;
 
-        // The status text changes only when SendKeyAsync returns false; otherwise the waiting text
-        // stays.
-        var ok = await _nfc.SendKeyAsync(_keyB64);
+        // The status text changes only when NFC is not supported; otherwise the waiting text stays
+        // until OnSent.
+        var ok = _nfc.IsSupported;
+        if (ok)
+            await _nfc.SetSendPayloadAsync(new NfcPayload { Nickname = _nickname, KeyBase64 = _keyB64 });
         if (!ok)
             StatusLabel.Text = "NFC not available — is the other phone near the back?";
     }
@@ -36,10 +39,17 @@ public partial class NfcSendPage : ContentPage
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
-        _nfc.StopListening();
+        _nfc.ClearSendPayload();
         _nfc.MessageSent -= OnSent;
         Spinner.IsRunning = false;
         Spinner.IsVisible = false;
+    }
+
+    private void OnSent(object? sender, EventArgs e)
+    {
+        Spinner.IsRunning = false;
+        Spinner.IsVisible = false;
+        StatusLabel.Text = "Key sent.";
     }
 
     private void OnStopClicked(object sender, EventArgs e)

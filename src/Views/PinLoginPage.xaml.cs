@@ -30,6 +30,14 @@ public partial class PinLoginPage : ContentPage
     private async void OnPinEntryCompleted(object sender, EventArgs e)
         => await TryUnlockAsync(PinEntry.Text ?? "");
 
+    private async Task TryUnlockAsync(string pin)
+    {
+        if (await _pin.UnlockAsync(pin))
+            await Shell.Current.GoToAsync("//MainPage");
+        else
+            ShowError("Wrong PIN.");
+    }
+
     private async void OnBiometricClicked(object sender, EventArgs e)
     {
         var result = await _pin.UnlockWithBiometricAsync();

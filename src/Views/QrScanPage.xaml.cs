@@ -1,3 +1,4 @@
+using SecureText.Models;
 using SecureText.Services;
 using ZXing.Net.Maui;
 
@@ -5,6 +6,11 @@ namespace SecureText.Views;
 
 public partial class QrScanPage : ContentPage
 {
+    /// <summary>
+    /// The scanned key waits here until Save, when the nickname for it is known.
+    /// </summary>
+    private byte[]? _scannedKey;
+
     public QrScanPage(KeyStoreService keyStore)
     {
         // CameraView is null until InitializeComponent has run, so Options must be set after it.
@@ -60,16 +66,15 @@ public partial class QrScanPage : ContentPage
             try
             {
                 var bytes = App.KeyStore.DecodeQrPayload(result);
-                // Byte 0 feeds the nickname, byte 1 is skipped and the rest is the key; a 34-byte
-                // payload gives a 32-byte key. With fewer than 2 bytes the negative size throws,
-                // and the catch restarts the camera.
+                // Byte 0 (the version) feeds the nickname, byte 1 is the key length and the rest is
+                // the key; a 34-byte payload gives a 32-byte key. A payload DecodeQrPayload rejects
+                // throws, and the catch restarts the camera.
                 var key   = new byte[bytes.Length - 2];
                 Array.Copy(bytes, 2, key, 0, key.Length);
-                // The key is stored here, on scan; OnSaveClicked only shows a confirmation and
-                // navigates back.
-                App.KeyStore.SaveKey(key);
+                // Nothing is stored yet; OnSaveClicked saves the key under the entered nickname.
+                _scannedKey = key;
 
-                // A first byte of 7 gives "Person 7".
+                // Version 1 gives "Person 1".
                 var nickname = $"Person {bytes[0]}";
                 ReceivedNicknameLabel.Text      = nickname;
                 ReceivedNicknameLabel.IsVisible = true;
@@ -92,6 +97,12 @@ public partial class QrScanPage : ContentPage
 
     private async void OnSaveClicked(object sender, EventArgs e)
     {
+        await App.KeyStore.AddContactAsync(new Contact
+        {
+            Nickname  = NicknameEntry.Text?.Trim() ?? "",
+            KeyBase64 = Convert.ToBase64String(_scannedKey!),
+            CreatedAt = DateTime.Now,
+        });
         StatusLabel.Text      = "✅ Key saved to phone.";
         StatusLabel.TextColor = Colors.LightGreen;
         StatusLabel.IsVisible = true;

@@ -7,8 +7,8 @@ public partial class VaultPinSetupPage : ContentPage
     public VaultPinSetupPage(KeyStoreService keyStore)
     {
         InitializeComponent();
-        // The injected store is discarded; the vault lock goes through App.KeyStore.
-        _ = keyStore; // hook available via App.KeyStore
+        // The injected store is discarded; PIN setup goes through App.PinService, which keys the vault.
+        _ = keyStore;
     }
 
     private async void OnSetPinClicked(object sender, EventArgs e)
@@ -23,7 +23,7 @@ public partial class VaultPinSetupPage : ContentPage
 
         // Disabled while the vault lock is being enabled so a double tap cannot submit twice.
         SetPinButton.IsEnabled = false;
-        await App.KeyStore.EnableVaultLockAsync(pin);
+        await App.PinService.SetupAsync(pin);
 
         // Show done UI — hide inputs, show success message + Continue button
         PinEntry.IsVisible        = false;
@@ -35,9 +35,9 @@ public partial class VaultPinSetupPage : ContentPage
         SetPinButton.Text         = "Continue";
         SetPinButton.IsEnabled    = true;
         // The setup handler is removed before the new one is added, so the Continue tap only
-        // navigates back and cannot set the PIN again.
+        // opens the main page and cannot set the PIN again.
         SetPinButton.Clicked     -= OnSetPinClicked;
-        SetPinButton.Clicked     += async (_, _) => await Shell.Current.GoToAsync("..");
+        SetPinButton.Clicked     += async (_, _) => await Shell.Current.GoToAsync("//MainPage");
     }
 
     private void Reset()

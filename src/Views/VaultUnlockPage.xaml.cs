@@ -4,9 +4,12 @@ namespace SecureText.Views;
 
 public partial class VaultUnlockPage : ContentPage
 {
+    private readonly KeyStoreService _keyStore;
+
     public VaultUnlockPage(KeyStoreService keyStore)
     {
         InitializeComponent();
+        _keyStore = keyStore;
     }
 
     private async void OnUnlockClicked(object sender, EventArgs e)
@@ -25,12 +28,19 @@ public partial class VaultUnlockPage : ContentPage
             return;
         }
 
-        await Task.CompletedTask;
+        if (await _keyStore.UnlockAsync(pin))
+            await Shell.Current.GoToAsync("//MainPage");
+        else
+        {
+            ShowError("Wrong PIN.");
+            UnlockButton.IsEnabled = true;
+        }
     }
 
-    private async void OnBackClicked(object sender, EventArgs e)
+    private void OnBackClicked(object sender, EventArgs e)
     {
-        await Shell.Current.Navigation.PopAsync();
+        // A root Shell item has nothing to pop, so the welcome page replaces the shell.
+        Application.Current!.MainPage = new NavigationPage(new WelcomePage());
     }
 
     private void ShowError(string msg)

@@ -24,9 +24,13 @@ public partial class NfcServiceIos : SecureText.Services.INfcService
 
     public void StopReceive()
     {
+        _receiveSession?.InvalidateSession();
+        _receiveSession = null;
     }
 
     public void ClearSendPayload()
     {
+        _sendSession?.InvalidateSession();
+        _sendSession = null;
     }
 }
