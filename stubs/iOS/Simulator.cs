@@ -1,6 +1,7 @@
 // Stands in for the iPhone that runs the app: it starts the app as UIKit would, and is its screen.
 // The screen prints the page on show and takes what a finger does as typed commands:
-// tap NAME-or-TEXT, type NAME TEXT, pick NAME INDEX, answer yes|no|TEXT.
+// tap NAME-or-TEXT (tap < is the navigation bar's back button), type NAME TEXT, pick NAME INDEX,
+// answer yes|no|TEXT.
 using System.Collections;
 using System.Reflection;
 using System.Text;
@@ -110,6 +111,9 @@ public sealed class Simulator : IDisposable
         var page => page,
     };
 
+    /// <summary>The navigation bar offers "<" on a pushed page, as iOS's back button.</summary>
+    bool HasBackButton => CurrentPage?.Navigation.NavigationStack.Count > 1;
+
     /// <summary>What the screen shows now: the page, each visible control with its x:Name, and an open alert.</summary>
     public string Screen => _loop.Invoke(Render);
 
@@ -122,6 +126,9 @@ public sealed class Simulator : IDisposable
         {
             switch (words[0])
             {
+                case "tap" when rest == "<" && HasBackButton:
+                    CurrentPage!.Navigation.PopAsync();
+                    break;
                 case "tap":
                     var button = Find<Button>(rest, b => b.Text == rest);
                     if (!button.IsEnabled) throw new InvalidOperationException($"'{rest}' is disabled");
@@ -214,6 +221,7 @@ public sealed class Simulator : IDisposable
         {
             var names = NamesOf(page);
             screen.AppendLine($"=== {page.GetType().Name}: {page.Title} ===");
+            if (HasBackButton) screen.AppendLine("  NavigationBar: [<]");
             foreach (var element in Visible(page))
                 Describe(element, names.GetValueOrDefault(element), screen);
         }

@@ -28,6 +28,10 @@ sealed class Phone : IDisposable
     public static Phone WithPin() =>
         new Phone().Do("tap Set up a PIN", "type PinEntry 1234", "type ConfirmEntry 1234", "tap SetPinButton", "tap Continue");
 
+    /// <summary>From the main page: stores a contact with a generated key and returns to the main page.</summary>
+    public Phone AddContact(string nickname, string note = "") =>
+        Do("tap Manage contacts", "tap Add", $"type NicknameEntry {nickname}", $"type NoteEntry {note}", "tap Generate", "tap Save", "tap <", "tap Back");
+
     public string Screen => Device.Screen;
 
     public Phone Do(params string[] commands)
