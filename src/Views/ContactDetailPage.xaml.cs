@@ -56,8 +56,7 @@ public partial class ContactDetailPage : ContentPage
                       .FirstOrDefault(c => c.Nickname == _nickname);
         if (contact == null) return;
 
-        // Escaping keeps each value as one query value, e.g. "A&B" becomes "A%26B" and a
-        // Base64 "+" is not read as a space.
+        // Escaping keeps each value as one query value, e.g. "A&B" becomes "A%26B".
         await Shell.Current.GoToAsync($"NfcSend?nickname={Uri.EscapeDataString(_nickname)}&key={Uri.EscapeDataString(contact.KeyBase64)}");
     }
 

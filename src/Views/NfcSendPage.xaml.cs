@@ -11,7 +11,10 @@ public partial class NfcSendPage : ContentPage
 
     private readonly INfcService _nfc;
 
-    public string KeyB64 { set => _keyB64 = value; }
+    /// <summary>
+    /// Shell URL-decodes query properties once more, which turns a Base64 "+" into a space.
+    /// </summary>
+    public string KeyB64 { set => _keyB64 = value.Replace(' ', '+'); }
     private string _keyB64 = "";
 
     public NfcSendPage(INfcService nfc)

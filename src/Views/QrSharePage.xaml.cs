@@ -7,7 +7,10 @@ namespace SecureText.Views;
 public partial class QrSharePage : ContentPage
 {
     public string Nickname { set => NicknameLabel.Text = value;    }
-    public string KeyB64   { set => _keyB64 = value; }
+    /// <summary>
+    /// Shell URL-decodes query properties once more, which turns a Base64 "+" into a space.
+    /// </summary>
+    public string KeyB64   { set => _keyB64 = value.Replace(' ', '+'); }
 
     private string _keyB64 = "";
 

@@ -6,13 +6,7 @@ namespace CoreNFC;
 
 public enum NFCTypeNameFormat : byte
 {
-    Empty = 0,
-    NFCWellKnown = 1,
     Media = 2,
-    AbsoluteUri = 3,
-    NFCExternal = 4,
-    Unknown = 5,
-    Unchanged = 6,
 }
 
 /// <summary>The codes CoreNFC hands to DidInvalidate when a session ends as planned.</summary>
