@@ -99,7 +99,7 @@ public sealed class Simulator : IDisposable
 
     Task<bool> ShowAlert(Page page, AlertArguments args)
     {
-        var answer = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var answer = new TaskCompletionSource<bool>();
         _alert = (args, answer);
         return answer.Task;
     }

@@ -25,8 +25,8 @@ sealed class Phone : IDisposable
     }
 
     /// <summary>A first start that sets up PIN 1234 from the welcome page and lands on the main page.</summary>
-    public static Phone WithPin() =>
-        new Phone().Do("tap Set up a PIN", "type PinEntry 1234", "type ConfirmEntry 1234", "tap SetPinButton", "tap Continue");
+    public static Phone WithPin(string updateUrl = "") =>
+        new Phone(null, updateUrl).Do("tap Set up a PIN", "type PinEntry 1234", "type ConfirmEntry 1234", "tap SetPinButton", "tap Continue");
 
     /// <summary>From the main page: stores a contact with a generated key and returns to the main page.</summary>
     public Phone AddContact(string nickname, string note = "") =>

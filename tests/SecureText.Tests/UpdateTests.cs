@@ -47,14 +47,11 @@ public class UpdateTests
         public void Dispose() => _http.Close();
     }
 
-    static Phone WithPin(string updateUrl) => new Phone(null, updateUrl)
-        .Do("tap Set up a PIN", "type PinEntry 1234", "type ConfirmEntry 1234", "tap SetPinButton", "tap Continue");
-
     [Fact]
     public void HelpCheckOffersNewerBuildAndInstallsOrCancels()
     {
         using var server = new UpdateServer { Build = 1 };
-        using var phone = WithPin(server.Url).Do("tap Help", "tap Check for updates");
+        using var phone = Phone.WithPin(server.Url).Do("tap Help", "tap Check for updates");
         phone.WaitFor("You are already on the latest version.");
 
         server.Build = 2;
@@ -74,12 +71,12 @@ public class UpdateTests
     [Fact]
     public void NoServerStartsQuietlyAndHelpSaysWhyNothingIsOffered()
     {
-        using var phone = WithPin(FreePort()).Do("tap Help", "tap Check for updates");
+        using var phone = Phone.WithPin(FreePort()).Do("tap Help", "tap Check for updates");
         var screen = phone.WaitFor("Could not check updates right now.");
         Assert.DoesNotContain("!!!", screen);
         Assert.DoesNotContain("(disabled)", screen);
 
-        using var unset = WithPin("").Do("tap Help", "tap Check for updates");
+        using var unset = Phone.WithPin("").Do("tap Help", "tap Check for updates");
         Assert.DoesNotContain("(disabled)", unset.WaitFor("Update URL is not configured for this build."));
     }
 
@@ -90,7 +87,6 @@ public class UpdateTests
         using var phone = new Phone(null, server.Url);
         phone.WaitFor(Offer);
         phone.Do("answer yes");
-        SpinWait.SpinUntil(() => phone.Device.Browser.Opened.Count > 0, 5000);
         Assert.Equal([new Uri(server.Download)], phone.Device.Browser.Opened);
     }
 }
