@@ -12,7 +12,7 @@ namespace UIKit;
 sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
 {
     const int QuietMilliseconds = 300;
-    readonly BlockingCollection<Action> _queue = new();
+    readonly BlockingCollection<(Action Work, bool IsAppWork)> _queue = new();
     readonly Thread _thread;
     int _outstanding, _pending;
     long _lastWork = Environment.TickCount64;
@@ -22,18 +22,19 @@ sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
         _thread = new Thread(() =>
         {
             SetSynchronizationContext(this);
-            foreach (var work in _queue.GetConsumingEnumerable())
+            foreach (var (work, isAppWork) in _queue.GetConsumingEnumerable())
             {
                 try { work(); }
                 catch (Exception ex) { crashed(ex); }
                 _lastWork = Environment.TickCount64;
-                WorkDone++;
+                if (isAppWork) WorkDone++;
                 Interlocked.Decrement(ref _outstanding);
             }
         }) { IsBackground = true, Name = "main" };
         _thread.Start();
     }
 
+    /// <summary>Work the app posted itself; the screen's own reads and commands don't count.</summary>
     public long WorkDone { get; private set; }
 
     /// <summary>No work is queued and every async handler has ended or waits quietly (on a device, a timer or a person).</summary>
@@ -50,12 +51,12 @@ sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
         T result = default!;
         ExceptionDispatchInfo? error = null;
         using var done = new ManualResetEventSlim();
-        Dispatch(() =>
+        Enqueue(() =>
         {
             try { result = func(); }
             catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
             finally { done.Set(); }
-        });
+        }, false);
         done.Wait();
         error?.Throw();
         return result;
@@ -71,10 +72,12 @@ sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
 
     public bool IsDispatchRequired => Thread.CurrentThread != _thread;
 
-    public bool Dispatch(Action action)
+    public bool Dispatch(Action action) => Enqueue(action, true);
+
+    bool Enqueue(Action action, bool isAppWork)
     {
         Interlocked.Increment(ref _outstanding);
-        try { _queue.Add(action); return true; }
+        try { _queue.Add((action, isAppWork)); return true; }
         catch (InvalidOperationException)
         {
             // The app has ended; late work from its background threads is dropped.
