@@ -27,10 +27,21 @@ public static class NfcReceiveCoordinator
     public static void StopListening() => Nfc.StopReceive();
 
     /// <summary>
-    /// Waits for the payload of the latest StartListening; throws TimeoutException when none came.
+    /// Waits for the payload of the latest StartListening; when none came, listening ends and it
+    /// throws TimeoutException, so a late sender is not told the key arrived.
     /// </summary>
-    public static Task<NfcPayload> WaitForPayloadAsync(TimeSpan timeout)
-        => (_pending ?? throw new InvalidOperationException("StartListening was not called.")).Task.WaitAsync(timeout);
+    public static async Task<NfcPayload> WaitForPayloadAsync(TimeSpan timeout)
+    {
+        try
+        {
+            return await (_pending ?? throw new InvalidOperationException("StartListening was not called.")).Task.WaitAsync(timeout);
+        }
+        catch (TimeoutException)
+        {
+            StopListening();
+            throw;
+        }
+    }
 
     /// <summary>
     /// An ordinary payload's JSON ({"n":..,"k":..}) carries neither member, so it returns false.
