@@ -24,7 +24,6 @@ public partial class AppShell : Shell
     private void CheckInitialNavigation(PinService? pinService)
     {
         // Without a PIN service, startup opens the main tabs.
-
         if (pinService is null)
         {
             CurrentItem = MainTabBar;
