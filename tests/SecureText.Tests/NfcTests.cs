@@ -14,7 +14,7 @@ public class NfcTests
         => new NfcServiceIos().SetSendPayloadAsync(new NfcPayload { Nickname = nickname, KeyBase64 = key });
 
     [Fact]
-    public void SendOffersTheContactsKeyUntilCancel()
+    public async Task SendOffersTheContactsKeyUntilCancel()
     {
         using var phone = Phone.WithPin().Do("tap Manage contacts", "tap Add", "type NicknameEntry alice", "type KeyEditor ++//a2V5MQ==", "tap Save",
             "tap <", "pick ContactsList 0", "tap Send via NFC");
@@ -26,8 +26,8 @@ public class NfcTests
         phone.Do("tap Send via NFC");
         var received = new TaskCompletionSource<NfcPayload>();
         new NfcServiceIos().StartReceiveAsync(p => received.TrySetResult(p));
-        Assert.True(received.Task.Wait(10_000));
-        Assert.Equal(("alice", "++//a2V5MQ=="), (received.Task.Result.Nickname, received.Task.Result.KeyBase64));
+        var payload = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("alice", "++//a2V5MQ=="), (payload.Nickname, payload.KeyBase64));
         phone.WaitFor("Key sent.");
     }
 
