@@ -120,8 +120,9 @@ public sealed class Simulator : IDisposable
     /// <summary>Does one typed command on the main thread, then waits until the app has settled.</summary>
     public void Run(string command)
     {
-        var words = command.Trim().Split(' ', 3);
-        var rest = command.Trim().Length > words[0].Length ? command.Trim()[(words[0].Length + 1)..] : "";
+        var text = command.Trim();
+        var words = text.Split(' ', 3);
+        var rest = text.Length > words[0].Length ? text[(words[0].Length + 1)..] : "";
         _loop.Invoke(() =>
         {
             switch (words[0])
@@ -141,8 +142,9 @@ public sealed class Simulator : IDisposable
                     break;
                 case "pick":
                     var index = int.Parse(words[2]);
-                    if (Find<View>(words[1]) is Picker picker) picker.SelectedIndex = index;
-                    else if (Find<View>(words[1]) is SelectableItemsView list)
+                    var target = Find<View>(words[1]);
+                    if (target is Picker picker) picker.SelectedIndex = index;
+                    else if (target is SelectableItemsView list)
                         list.SelectedItem = ((IEnumerable)list.ItemsSource).Cast<object>().ElementAt(index);
                     break;
                 case "answer":
