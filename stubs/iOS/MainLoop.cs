@@ -19,6 +19,9 @@ sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
 
     public MainLoop(Action<Exception> crashed)
     {
+        // The screen's waits hold pool threads; on two cores the pool would then add a thread only
+        // after half a second, and an await on I/O would look like the app waiting quietly.
+        ThreadPool.SetMinThreads(16, 16);
         _thread = new Thread(() =>
         {
             SetSynchronizationContext(this);
