@@ -16,6 +16,10 @@ public class UpdateService
     /// </summary>
     private static string BaseUrl =>
         Environment.GetEnvironmentVariable("SECURETEXT_UPDATE_URL") ?? "https://updates.example/apps";
+    /// <summary>
+    /// The server's keys may be lowercase (like "release_notes"), so names match in any case.
+    /// </summary>
+    private static readonly JsonSerializerOptions ManifestJson = new() { PropertyNameCaseInsensitive = true };
     private readonly string _appName;
 
     public UpdateService(string appName) => _appName = appName;
@@ -30,7 +34,7 @@ public class UpdateService
             http.Timeout = TimeSpan.FromSeconds(5);
             var url = $"{BaseUrl}/{_appName}/update.json";
             var json = await http.GetStringAsync(url);
-            var manifest = JsonSerializer.Deserialize<UpdateManifest>(json);
+            var manifest = JsonSerializer.Deserialize<UpdateManifest>(json, ManifestJson);
 
             // Only a strictly higher build is offered. An equal build returns null.
             if (manifest == null || manifest.Build <= currentBuild)
@@ -105,7 +109,7 @@ public class UpdateService
             http.Timeout = TimeSpan.FromSeconds(5);
             var url = $"{BaseUrl}/{_appName}/update.json";
             var json = await http.GetStringAsync(url);
-            return JsonSerializer.Deserialize<UpdateManifest>(json);
+            return JsonSerializer.Deserialize<UpdateManifest>(json, ManifestJson);
         }
         catch
         {

@@ -36,7 +36,7 @@ public class UpdateTests
             while (_http.IsListening)
             {
                 var context = await _http.GetContextAsync();
-                var json = $$"""{"Version":"1.1","Build":{{Build}},"Platform":{"Ios":{"Url":"{{Download}}"} } }""";
+                var json = $$"""{"version":"1.1","build":{{Build}},"platform":{"ios":{"url":"{{Download}}"} } }""";
                 if (context.Request.Url!.AbsolutePath == "/SecureText/update.json")
                     await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(json));
                 else context.Response.StatusCode = 404;
