@@ -4,12 +4,12 @@ namespace SecureText.Views;
 
 public partial class PinLoginPage : ContentPage
 {
-    private readonly PinService _pin;
+    private readonly PinService _pinService;
 
     public PinLoginPage(PinService pinService)
     {
         InitializeComponent();
-        _pin = pinService;
+        _pinService = pinService;
         CheckBiometricAvailability();
     }
 
@@ -32,7 +32,7 @@ public partial class PinLoginPage : ContentPage
 
     private async Task TryUnlockAsync(string pin)
     {
-        if (await _pin.UnlockAsync(pin))
+        if (await _pinService.UnlockAsync(pin))
             await Shell.Current.GoToAsync("//MainPage");
         else
             ShowError("Wrong PIN.");
@@ -40,7 +40,7 @@ public partial class PinLoginPage : ContentPage
 
     private async void OnBiometricClicked(object sender, EventArgs e)
     {
-        var result = await _pin.UnlockWithBiometricAsync();
+        var result = await _pinService.UnlockWithBiometricAsync();
         // A cancelled prompt leaves the page as it is, with no error shown.
         if (result.IsSuccess)
             await Shell.Current.GoToAsync("//MainPage");
@@ -61,7 +61,7 @@ public partial class PinLoginPage : ContentPage
 
         // The wipe runs only after the user confirms the alert; afterwards the app goes straight
         // to the main page.
-        await _pin.ResetPinAsync();
+        await _pinService.ResetPinAsync();
         await Shell.Current.GoToAsync("//MainPage");
     }
 
