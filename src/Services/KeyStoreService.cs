@@ -15,7 +15,7 @@ namespace SecureText.Services;
 /// </summary>
 public class KeyStoreService
 {
-    static readonly byte[] Magic = System.Text.Encoding.ASCII.GetBytes("STVAULT1");
+    static readonly byte[] Magic = Encoding.ASCII.GetBytes("STVAULT1");
     const string VaultFileName = "vault.bin";
     /// <summary>
     /// PBKDF2 produces KeySize * 2 = 64 bytes: the first 32 are the AES-256 key and the last 32 are
@@ -154,7 +154,7 @@ public class KeyStoreService
             var plain = dec.TransformFinalBlock(cipher, 0, cipher.Length);
             var json = Encoding.UTF8.GetString(plain);
             // A null JSON result becomes an empty list.
-            _contacts = System.Text.Json.JsonSerializer.Deserialize(json, ContactsJsonContext.Default.ListContact) ?? new();
+            _contacts = JsonSerializer.Deserialize(json, ContactsJsonContext.Default.ListContact) ?? new();
             _salt = salt;
             _derivedKey = derivedKey;
             IsUnlocked = true;
@@ -212,7 +212,7 @@ public class KeyStoreService
         // Keeps the unlock salt so the same PIN still derives this key. Each save generates a
         // fresh IV.
         var derivedKey = _derivedKey!;
-        var json = System.Text.Json.JsonSerializer.Serialize(_contacts, ContactsJsonContext.Default.ListContact);
+        var json = JsonSerializer.Serialize(_contacts, ContactsJsonContext.Default.ListContact);
         var body = Encoding.UTF8.GetBytes(json);
 
         using var aes = Aes.Create();

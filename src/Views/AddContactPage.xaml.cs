@@ -57,7 +57,7 @@ public partial class AddContactPage : ContentPage
         {
             // Decoded only to check the Base64; the trimmed text is what gets stored. Invalid
             // Base64 throws FormatException and is handled below. The key length is not checked.
-            var keyBytes = Convert.FromBase64String(base64);
+            Convert.FromBase64String(base64);
             var contact = new Contact
             {
                 Nickname = nickname,

@@ -28,8 +28,7 @@ public partial class NfcReceivePage : ContentPage
         {
             NfcReceiveCoordinator.StartListening();
             // Throws TimeoutException if no payload arrives within 45 seconds.
-            var task = NfcReceiveCoordinator.WaitForPayloadAsync(TimeSpan.FromSeconds(45));
-            var payload = await task;
+            var payload = await NfcReceiveCoordinator.WaitForPayloadAsync(TimeSpan.FromSeconds(45));
             OnPayload(payload);
         }
         catch (TimeoutException)

@@ -26,7 +26,7 @@ public class BiometricService : IBiometricService
             return new BiometricAuthenticationResult { Status = BiometricAuthenticationStatus.Succeeded };
 
         // A dismissed prompt is the user's choice, not a failure to report.
-        var cancelled = error is not null && (LAStatus)(long)error.Code == LAStatus.UserCancel;
+        var cancelled = error is not null && (LAStatus)error.Code == LAStatus.UserCancel;
         return new BiometricAuthenticationResult
         {
             Status = cancelled ? BiometricAuthenticationStatus.Cancelled : BiometricAuthenticationStatus.Failed,
