@@ -113,7 +113,7 @@ public class KeyStoreService
         var all = await File.ReadAllBytesAsync(VaultPath);
         // File layout is 8-byte magic, 16-byte salt, 16-byte IV, 32-byte tag, then ciphertext, so
         // a file under 72 bytes is rejected.
-        if (all.Length < Magic.Length + SaltSize + IvSize + 32) return false;
+        if (all.Length < Magic.Length + SaltSize + IvSize + HMACSHA256.HashSizeInBytes) return false;
 
         var pos = 0;
         if (!all.AsSpan(pos, Magic.Length).SequenceEqual(Magic)) return false;
@@ -125,8 +125,8 @@ public class KeyStoreService
         var iv = all.AsSpan(pos, IvSize).ToArray();
         pos += IvSize;
 
-        var tag = all[(pos)..(pos + 32)];
-        pos += 32;
+        var tag = all[pos..(pos + HMACSHA256.HashSizeInBytes)];
+        pos += HMACSHA256.HashSizeInBytes;
 
         var cipher = all[pos..];
 
