@@ -24,15 +24,15 @@ public static class MauiProgram
         builder.Services.AddSingleton<ITranslateService, LocalizationTranslateService>();
 
 #if NFC
-        builder.Services.AddSingleton<SecureText.Services.INfcService, SecureText.Services.NfcService>();
+        builder.Services.AddSingleton<INfcService, NfcService>();
 #endif
 
 #if MACCATALYST
-        builder.Services.AddSingleton<SecureText.Services.INfcService, MacCatalystNfcService>();
+        builder.Services.AddSingleton<INfcService, MacCatalystNfcService>();
 #endif
 
 #if IOS
-        builder.Services.AddSingleton<SecureText.Services.INfcService, SecureText.Platforms.iOS.Nfc.NfcServiceIos>();
+        builder.Services.AddSingleton<INfcService, SecureText.Platforms.iOS.Nfc.NfcServiceIos>();
 #endif
 
 #if DEBUG
